@@ -27,12 +27,20 @@ namespace SyviLix.RevitSwitchBack.Tests
         }
 
         [Fact]
-        public void Request_links_and_deleting_it_unlinks()
+        public void Request_links_when_fresh_and_deleting_it_unlinks()
         {
             Linked();
             File.Delete(SwitchBackPaths.RequestPath);
             WaitFor(() => !File.Exists(SwitchBackPaths.AckPath));
             Assert.False(SwitchBackApp.IsWatching);
+
+            // Aged outside the watched *.txt names, then moved in: older than 60 s does not link.
+            string aged = SwitchBackPaths.RequestPath + ".old";
+            File.WriteAllText(aged, "");
+            File.SetLastWriteTime(aged, System.DateTime.Now.AddSeconds(-61));
+            File.Move(aged, SwitchBackPaths.RequestPath);
+            Thread.Sleep(1000);
+            Assert.False(File.Exists(SwitchBackPaths.AckPath));
 
             File.WriteAllText(SwitchBackPaths.RequestPath, "");
             WaitFor(() => File.Exists(SwitchBackPaths.AckPath));

@@ -50,21 +50,6 @@ namespace SyviLix.RevitSwitchBack.Tests
         }
 
         [Fact]
-        public void A_stale_request_does_not_link()
-        {
-            Linked();
-            File.Delete(SwitchBackPaths.RequestPath);
-            WaitFor(() => !File.Exists(SwitchBackPaths.AckPath));
-            // Aged outside the watched *.txt names, then moved in.
-            string aged = SwitchBackPaths.RequestPath + ".old";
-            File.WriteAllText(aged, "");
-            File.SetLastWriteTime(aged, System.DateTime.Now.AddSeconds(-61));
-            File.Move(aged, SwitchBackPaths.RequestPath);
-            System.Threading.Thread.Sleep(1000);
-            Assert.False(File.Exists(SwitchBackPaths.AckPath));
-        }
-
-        [Fact]
         public void A_command_without_ids_is_deleted_and_an_empty_one_kept()
         {
             UIApplication ui = RevitHost.Program.SampleModel();
