@@ -386,7 +386,7 @@ namespace SyviLix.RevitSwitchBack
                     long val;
                     if (long.TryParse(valueStr, out val))
                     {
-                        ids.Add(new ElementId((int)val));
+                        ids.Add(new ElementId(val));
                         RevitLog.Write("    ElementId 파싱: " + val);
                     }
                     else

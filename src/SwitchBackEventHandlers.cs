@@ -40,7 +40,7 @@ namespace SyviLix.RevitSwitchBack
         /// </summary>
         public static long Value_Compat(this ElementId id)
         {
-            return id.IntegerValue;
+            return id.Value;
         }
     }
 }

@@ -54,7 +54,7 @@ namespace SyviLix.RevitSwitchBack.Tests
             string shown = Command(ui, "SELECT\tx DIR=1,0,0,0,0,1\n1001\n1002\n", "\n");
 
             Assert.Contains("객체를 찾았습니다. 어떻게 볼까요?", shown);
-            Assert.Equal(new[] { 1001, 1002 }, Selected(ui));
+            Assert.Equal(new long[] { 1001, 1002 }, Selected(ui));
             View3D view = (View3D)ui.ActiveUIDocument.ActiveView;
             Assert.Equal("{3D}", view.Name);
             // 180° plus the sample's 30° to true north.
@@ -73,14 +73,14 @@ namespace SyviLix.RevitSwitchBack.Tests
             Assert.Contains("선택한 객체가 현재 뷰에 보이지 않습니다.", shown);
             View plan = ui.ActiveUIDocument.ActiveView;
             Assert.Equal("Level 1", plan.Name);
-            Assert.Equal(new[] { 1004 }, Selected(ui));
+            Assert.Equal(new long[] { 1004 }, Selected(ui));
             Near(Zoom(ui, plan)[0], 3, -2, -2);
             Near(Zoom(ui, plan)[1], 8, 3, 4);
 
             // 1005 is shown in no view.
             shown = Command(ui, "SELECT\tx\n1005\n", "1\n1\n");
             Assert.Contains("이 객체가 보이는 뷰를 자동으로 찾지 못했습니다.", shown);
-            Assert.Equal(new[] { 1005 }, Selected(ui));
+            Assert.Equal(new long[] { 1005 }, Selected(ui));
         }
 
         [Fact]
@@ -89,12 +89,12 @@ namespace SyviLix.RevitSwitchBack.Tests
             UIApplication ui = RevitHost.Program.SampleModel();
             View view = ui.ActiveUIDocument.ActiveView;
             Command(ui, "SELECT\tx DIR=1,0,0,0,0,1\n1001\n", "close\n");
-            Assert.Equal(new[] { 1001 }, Selected(ui));
+            Assert.Equal(new long[] { 1001 }, Selected(ui));
             Assert.Null(Zoom(ui, view));
             Near(((View3D)view).GetOrientation().ForwardDirection, 0.577, 0.577, -0.577);
 
             Command(ui, "SELECT\tx DIR=1,0,0,0,0,1\n1004\n", "1\n2\n");
-            Assert.Equal(new[] { 1004 }, Selected(ui));
+            Assert.Equal(new long[] { 1004 }, Selected(ui));
             Assert.Same(view, ui.ActiveUIDocument.ActiveView);
             Assert.Null(Zoom(ui, view));
         }
@@ -118,7 +118,7 @@ namespace SyviLix.RevitSwitchBack.Tests
             Near(box.GetOrientation().ForwardDirection, -0.866, -0.5, 0);
             Near(Zoom(ui, box)[0], -1.68, -1.68, -1.68);
             Near(Zoom(ui, box)[1], 22.68, 7.68, 4.68);
-            Assert.Equal(new[] { 1001, 1002 }, Selected(ui));
+            Assert.Equal(new long[] { 1001, 1002 }, Selected(ui));
 
             Command(ui, "SELECT\tx\n1004\n", "2\n");
             View3D second = (View3D)ui.ActiveUIDocument.ActiveView;

@@ -92,9 +92,9 @@ namespace SyviLix.RevitSwitchBack.Tests
 
         public static string LogSince(int mark) { return File.ReadAllText(RevitLog.LogPath).Substring(mark); }
 
-        public static int[] Selected(UIApplication ui)
+        public static long[] Selected(UIApplication ui)
         {
-            return ui.ActiveUIDocument.Selection.GetElementIds().Select(id => id.IntegerValue).ToArray();
+            return ui.ActiveUIDocument.Selection.GetElementIds().Select(id => id.Value).ToArray();
         }
 
         public static IList<XYZ> Zoom(UIApplication ui, View view)

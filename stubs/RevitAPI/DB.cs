@@ -35,26 +35,26 @@ namespace Autodesk.Revit.DB
 {
     public class ElementId
     {
-        public ElementId(int id) { IntegerValue = id; }
+        public ElementId(long id) { Value = id; }
 
-        public int IntegerValue { get; private set; }
+        public long Value { get; private set; }
 
         public static bool operator ==(ElementId a, ElementId b) { return Equals(a, b); }
         public static bool operator !=(ElementId a, ElementId b) { return !Equals(a, b); }
         public override bool Equals(object obj)
         {
             ElementId other = obj as ElementId;
-            return !ReferenceEquals(other, null) && other.IntegerValue == IntegerValue;
+            return !ReferenceEquals(other, null) && other.Value == Value;
         }
-        public override int GetHashCode() { return IntegerValue; }
-        public override string ToString() { return IntegerValue.ToString(CultureInfo.InvariantCulture); }
+        public override int GetHashCode() { return Value.GetHashCode(); }
+        public override string ToString() { return Value.ToString(CultureInfo.InvariantCulture); }
     }
 
     public class Element
     {
         private readonly BoundingBoxXYZ _box;
 
-        internal Element(int id, string name, BoundingBoxXYZ box)
+        internal Element(long id, string name, BoundingBoxXYZ box)
         {
             Id = new ElementId(id);
             Name = name;
@@ -99,7 +99,7 @@ namespace Autodesk.Revit.DB
 
     public class Document
     {
-        private readonly SortedDictionary<int, Element> _elements = new SortedDictionary<int, Element>();
+        private readonly SortedDictionary<long, Element> _elements = new SortedDictionary<long, Element>();
 
         internal Document(string title, bool isFamilyDocument)
         {
@@ -115,19 +115,19 @@ namespace Autodesk.Revit.DB
         public Element GetElement(ElementId id)
         {
             Element e;
-            return !ReferenceEquals(id, null) && _elements.TryGetValue(id.IntegerValue, out e) ? e : null;
+            return !ReferenceEquals(id, null) && _elements.TryGetValue(id.Value, out e) ? e : null;
         }
 
         internal IEnumerable<Element> Elements { get { return _elements.Values; } }
 
         internal T Add<T>(T element) where T : Element
         {
-            _elements.Add(element.Id.IntegerValue, element);
+            _elements.Add(element.Id.Value, element);
             element.Document = this;
             return element;
         }
 
-        internal int NextId() { return _elements.Count == 0 ? 1 : _elements.Keys.Max() + 1; }
+        internal long NextId() { return _elements.Count == 0 ? 1 : _elements.Keys.Max() + 1; }
     }
 
     public class FilteredElementCollector : IEnumerable<Element>
@@ -167,9 +167,9 @@ namespace Autodesk.Revit.DB
 
     public class View : Element
     {
-        private readonly HashSet<int> _shown = new HashSet<int>();
+        private readonly HashSet<long> _shown = new HashSet<long>();
 
-        internal View(int id, string name, ViewType viewType) : base(id, name, null)
+        internal View(long id, string name, ViewType viewType) : base(id, name, null)
         {
             ViewType = viewType;
             DetailLevel = ViewDetailLevel.Coarse;
@@ -200,8 +200,8 @@ namespace Autodesk.Revit.DB
         }
 
         // Host side: which elements the view shows.
-        internal void Show(IEnumerable<int> ids) { _shown.UnionWith(ids); }
-        internal bool Shows(ElementId id) { return _shown.Contains(id.IntegerValue); }
+        internal void Show(IEnumerable<long> ids) { _shown.UnionWith(ids); }
+        internal bool Shows(ElementId id) { return _shown.Contains(id.Value); }
     }
 
     public class View3D : View
@@ -210,7 +210,7 @@ namespace Autodesk.Revit.DB
         private ViewOrientation3D _orientation = new ViewOrientation3D(new XYZ(-50, -50, 50),
             new XYZ(1, 1, 2).Normalize(), new XYZ(1, 1, -1).Normalize());
 
-        internal View3D(int id, string name) : base(id, name, ViewType.ThreeD) { }
+        internal View3D(long id, string name) : base(id, name, ViewType.ThreeD) { }
 
         // A new view shows every model element of the document.
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
@@ -221,7 +221,7 @@ namespace Autodesk.Revit.DB
             int n = 1;
             while (document.Elements.OfType<View>().Any(v => v.Name == "3D View " + n)) n++;
             View3D view = new View3D(document.NextId(), "3D View " + n);
-            view.Show(document.Elements.Where(e => !(e is View) && !(e is ElementType)).Select(e => e.Id.IntegerValue));
+            view.Show(document.Elements.Where(e => !(e is View) && !(e is ElementType)).Select(e => e.Id.Value));
             return document.Add(view);
         }
 

@@ -102,9 +102,9 @@ namespace RevitHost
             link.Add(new Element(3001, "Beam 1", Box(0, 0, 3, 10, 1, 4)));
             project.Add(new RevitLinkInstance(2001, link));
             View3D view3d = project.Add(new View3D(101, "{3D}"));
-            view3d.Show(new[] { 1001, 1002, 1003, 2001 });
+            view3d.Show(new long[] { 1001, 1002, 1003, 2001 });
             View plan = project.Add(new View(102, "Level 1", ViewType.FloorPlan));
-            plan.Show(new[] { 1001, 1004 });
+            plan.Show(new long[] { 1001, 1004 });
             project.ActiveView = view3d;
 
             Document other = new Document("Other Building", false);
