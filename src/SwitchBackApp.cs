@@ -1168,14 +1168,14 @@ namespace SyviLix.RevitSwitchBack
             // on every path.
             try
             {
-                Document validDoc = uidoc.Document;
-                View view = validDoc.ActiveView;
+                Document doc = uidoc.Document;
+                View view = doc.ActiveView;
 
                 // 요소들의 전체 바운딩박스 계산
                 XYZ min = null, max = null;
                 foreach (ElementId id in ids)
                 {
-                    Element e = validDoc.GetElement(id);
+                    Element e = doc.GetElement(id);
                     if (e == null) continue;
                     BoundingBoxXYZ bb = e.get_BoundingBox(view);
                     if (bb == null) bb = e.get_BoundingBox(null);
